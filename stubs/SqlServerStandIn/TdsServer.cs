@@ -73,8 +73,9 @@ namespace SqlServerStandIn
                         if (catalog.Length == 0) catalog = "master";
                         db = new SqliteConnection("Data Source=:memory:");
                         db.Open();
-                        Execute(w, db, "ATTACH DATABASE @file AS dbo", new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("@file", Path.Combine(folder, catalog + ".db")) });
-                        output.SetLength(0);
+                        var attach = new SqliteCommand("ATTACH DATABASE @file AS dbo", db);
+                        attach.Parameters.AddWithValue("@file", Path.Combine(folder, catalog + ".db"));
+                        attach.ExecuteNonQuery();
                         Env(w, 1, catalog);
                         Env(w, 4, packetSize.ToString());
                         Env(w, 7, Collation, false);
