@@ -68,6 +68,7 @@ namespace SqlServerStandIn
                     }
                     else if (type == 0x10)
                     {
+                        // LOGIN7, accepted: the catalog's database, packet size, collation, LOGINACK (TDS 7.4, version 11).
                         packetSize = BitConverter.ToInt32(data, 8);
                         string catalog = Encoding.Unicode.GetString(data, BitConverter.ToUInt16(data, 68), BitConverter.ToUInt16(data, 70) * 2);
                         if (catalog.Length == 0) catalog = "master";
