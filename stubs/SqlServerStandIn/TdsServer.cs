@@ -105,7 +105,7 @@ namespace SqlServerStandIn
             {
                 if (type == 0x01)
                 {
-                    Execute(w, db, Encoding.Unicode.GetString(r.ReadBytes(data.Length - headers)), new List<KeyValuePair<string, object>>());
+                    Execute(w, db, Encoding.Unicode.GetString(data, headers, data.Length - headers), new List<KeyValuePair<string, object>>());
                 }
                 else if (type == 0x0E)
                 {
@@ -179,39 +179,41 @@ namespace SqlServerStandIn
                     do
                     {
                         if (reader.FieldCount == 0) continue;
-                        var kinds = new string[reader.FieldCount];
+                        // One TDS type a column: 0xE7 nvarchar, 0x68 bit, 0x26 int.
+                        var types = new byte[reader.FieldCount];
                         w.Write((byte)0x81);
-                        w.Write((ushort)kinds.Length);
-                        for (int i = 0; i < kinds.Length; i++)
+                        w.Write((ushort)types.Length);
+                        for (int i = 0; i < types.Length; i++)
                         {
-                            kinds[i] = (reader.GetDataTypeName(i) ?? "").ToLowerInvariant();
+                            string declared = (reader.GetDataTypeName(i) ?? "").ToLowerInvariant();
+                            types[i] = (byte)(declared.Contains("char") ? 0xE7 : declared.Contains("bit") ? 0x68 : 0x26);
                             w.Write(0);
                             w.Write((ushort)1);
-                            if (kinds[i].Contains("char"))
+                            w.Write(types[i]);
+                            if (types[i] == 0xE7)
                             {
-                                Match size = Regex.Match(kinds[i], @"\d+");
-                                w.Write((byte)0xE7);
+                                Match size = Regex.Match(declared, @"\d+");
                                 w.Write((ushort)(2 * (size.Success ? int.Parse(size.Value) : 4000)));
                                 w.Write(Collation);
                             }
-                            else w.Write(kinds[i].Contains("bit") ? new byte[] { 0x68, 1 } : new byte[] { 0x26, 4 });
+                            else w.Write((byte)(types[i] == 0x68 ? 1 : 4));
                             VarChar(w, reader.GetName(i));
                         }
                         long rows = 0;
                         for (; reader.Read(); rows++)
                         {
                             w.Write((byte)0xD1);
-                            for (int i = 0; i < kinds.Length; i++)
+                            for (int i = 0; i < types.Length; i++)
                             {
                                 object value = reader.GetValue(i);
-                                if (kinds[i].Contains("char"))
+                                if (types[i] == 0xE7)
                                 {
                                     byte[] text = value is DBNull ? null : Encoding.Unicode.GetBytes(value.ToString());
                                     w.Write((ushort)(text?.Length ?? 0xFFFF));
                                     if (text != null) w.Write(text);
                                 }
                                 else if (value is DBNull) w.Write((byte)0);
-                                else if (kinds[i].Contains("bit")) w.Write(new byte[] { 1, (byte)(Convert.ToInt64(value) != 0 ? 1 : 0) });
+                                else if (types[i] == 0x68) w.Write(new byte[] { 1, (byte)(Convert.ToInt64(value) != 0 ? 1 : 0) });
                                 else
                                 {
                                     w.Write((byte)4);
