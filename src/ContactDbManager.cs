@@ -128,9 +128,11 @@ namespace AddressValidation.DataLayer
                         return;
                     }
 
-                    Stream targetStream = firstEntry.Open();
                     XmlDocument xmldoc = new XmlDocument();
-                    xmldoc.Load(targetStream);
+                    using (Stream targetStream = firstEntry.Open())
+                    {
+                        xmldoc.Load(targetStream);
+                    }
 
                     // Relative to the document, so each ContactList element under the root
                     // NewDataSet element becomes one contact.
@@ -289,6 +291,7 @@ namespace AddressValidation.DataLayer
         {
             var ci = new ContactInfo
             {
+                Id = contact.Id,
                 FirstName = contact.FirstName,
                 LastName = contact.LastName,
                 Address1 = contact.Address1,

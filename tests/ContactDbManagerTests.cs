@@ -86,6 +86,7 @@ namespace AddressValidation.DataLayer.Tests
             Assert.Equal(new[] { "Jo", "Kim", "Lu" }, ContactDbManager.GetContacts(true).Select(c => c.FirstName));
             Assert.Equal(5, ContactDbManager.GetContacts(false).Count);
             Assert.Equal(new[] { "Brook", "Carlos" }, ContactDbManager.GetContacts(1, 2).Select(c => c.FirstName));
+            Assert.Equal(new[] { 7, 8 }, ContactDbManager.GetContacts(1, 5, true).Select(c => c.Id));
             Assert.Equal(new[] { "Kim", "Lu" }, ContactDbManager.GetContacts(1, 5, true).Select(c => c.FirstName));
         }
     }
