@@ -86,8 +86,9 @@ namespace AddressValidation.DataLayer.Tests
             Assert.Equal(new[] { "Jo", "Kim", "Lu" }, ContactDbManager.GetContacts(true).Select(c => c.FirstName));
             Assert.Equal(5, ContactDbManager.GetContacts(false).Count);
             Assert.Equal(new[] { "Brook", "Carlos" }, ContactDbManager.GetContacts(1, 2).Select(c => c.FirstName));
-            Assert.Equal(new[] { 7, 8 }, ContactDbManager.GetContacts(1, 5, true).Select(c => c.Id));
-            Assert.Equal(new[] { "Kim", "Lu" }, ContactDbManager.GetContacts(1, 5, true).Select(c => c.FirstName));
+            var duplicatesPage = ContactDbManager.GetContacts(1, 5, true);
+            Assert.Equal(new[] { "Kim", "Lu" }, duplicatesPage.Select(c => c.FirstName));
+            Assert.Equal(new[] { 7, 8 }, duplicatesPage.Select(c => c.Id));
         }
     }
 }
