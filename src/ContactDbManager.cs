@@ -136,11 +136,10 @@ namespace AddressValidation.DataLayer
 
                     // Relative to the document, so each ContactList element under the root
                     // NewDataSet element becomes one contact.
-                    string titri_tableName = "NewDataSet/ContactList";
-                    XmlNodeList openCategoryNodes = xmldoc.SelectNodes(titri_tableName);
+                    XmlNodeList contactNodes = xmldoc.SelectNodes("NewDataSet/ContactList");
 
-                    List<ContactInfo> list = new List<ContactInfo>(openCategoryNodes.Count);
-                    foreach (XmlNode xmlNode in openCategoryNodes)
+                    List<ContactInfo> list = new List<ContactInfo>(contactNodes.Count);
+                    foreach (XmlNode xmlNode in contactNodes)
                     {
                         // A missing or empty element yields null. Custom fields are empty strings,
                         // not null. IsVerified is true only for a Status text of "V" in any case;
