@@ -208,8 +208,8 @@ namespace AddressValidation.DataLayer
 
         public static List<ContactInfo> GetContacts(bool isDuplicate)
         {
-            // The cast selects the private overload, with paging left off.
-            return GetContacts((bool?)isDuplicate, null, null);
+            // Paging is left off.
+            return GetContacts(isDuplicate, null, null);
         }
 
         public static List<ContactInfo> GetContacts(int startIndex, int count)
@@ -219,7 +219,7 @@ namespace AddressValidation.DataLayer
 
         public static List<ContactInfo> GetContacts(int startIndex, int count, bool isDuplicate)
         {
-            return GetContacts((bool?)isDuplicate, startIndex, count);
+            return GetContacts(isDuplicate, startIndex, count);
         }
 
         /// <summary>
