@@ -144,7 +144,7 @@ namespace AddressValidation.DataLayer
                         // A missing or empty element yields null. Custom fields are empty strings,
                         // not null. IsVerified is true only for a Status text of "V" in any case;
                         // otherwise it is false and never null.
-                        var contactInfo = new ContactInfo
+                        list.Add(new ContactInfo
                         {
                             FirstName = xmlNode["FirstName"]?.FirstChild?.Value,
                             LastName = xmlNode["LastName"]?.FirstChild?.Value,
@@ -160,9 +160,7 @@ namespace AddressValidation.DataLayer
                             Custom2 = string.Empty,
                             IsDuplicate = false,
                             IsVerified = "V".Equals(xmlNode["Status"]?.FirstChild?.Value, StringComparison.OrdinalIgnoreCase)
-                        };
-                        
-                        list.Add(contactInfo);
+                        });
                     }
 
                     // All sample rows are inserted through a single SubmitChanges.
@@ -175,9 +173,7 @@ namespace AddressValidation.DataLayer
         {
             using (var dataman = new AddressDbModelDataContext(ConnectionString))
             {
-                var contact = ContactInfo2Contact(contactInfo);
-
-                dataman.Contacts.InsertOnSubmit(contact);
+                dataman.Contacts.InsertOnSubmit(ContactInfo2Contact(contactInfo));
                 // Id is not set here; the identity column assigns it on insert.
                 dataman.SubmitChanges();
             }
@@ -189,8 +185,7 @@ namespace AddressValidation.DataLayer
             {
                 foreach (var ci in contactInfos)
                 {
-                    var contact = ContactInfo2Contact(ci);
-                    dataman.Contacts.InsertOnSubmit(contact);
+                    dataman.Contacts.InsertOnSubmit(ContactInfo2Contact(ci));
                 }
 
                 // One SubmitChanges covers the whole batch. LINQ to SQL runs it in a transaction,
@@ -251,8 +246,7 @@ namespace AddressValidation.DataLayer
                 // is disposed.
                 foreach (var contact in contacts)
                 {
-                    var contactInfo = Contact2ContactInfo(contact);
-                    list.Add(contactInfo);
+                    list.Add(Contact2ContactInfo(contact));
                 }
             }
 
@@ -265,7 +259,7 @@ namespace AddressValidation.DataLayer
         /// </summary>
         private static Contact ContactInfo2Contact(ContactInfo contactInfo)
         {
-            var contact = new Contact
+            return new Contact
             {
                 FirstName = contactInfo.FirstName,
                 LastName = contactInfo.LastName,
@@ -282,13 +276,11 @@ namespace AddressValidation.DataLayer
                 IsDuplicate = contactInfo.IsDuplicate,
                 IsVerified = contactInfo.IsVerified
             };
-
-            return contact;
         }
 
         private static ContactInfo Contact2ContactInfo(Contact contact)
         {
-            var ci = new ContactInfo
+            return new ContactInfo
             {
                 Id = contact.Id,
                 FirstName = contact.FirstName,
@@ -306,8 +298,6 @@ namespace AddressValidation.DataLayer
                 IsDuplicate = contact.IsDuplicate,
                 IsVerified = contact.IsVerified
             };
-
-            return ci;
         }
     }
 }
